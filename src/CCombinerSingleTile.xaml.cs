@@ -1,5 +1,4 @@
 using MahApps.Metro.Controls;
-using MahApps.Metro.IconPacks;
 using Microsoft.Web.WebView2.Wpf;
 using Newtonsoft.Json;
 using Renci.SshNet;

@@ -366,7 +366,7 @@ namespace WpfApp3
         public static void updateSetGains(RemoteUnit rn, RNCommand rc)
         {
             int ci = Convert.ToInt16(rc.data.Substring(0, 1));
-            rn._g[ci] = Convert.ToInt16(rc.data.Substring(1));
+            rn._g[ci] = Convert.ToInt16(rc.data.Substring(1)) - 1;
             rn.OnGainsUpdated(EventArgs.Empty);
         }
        

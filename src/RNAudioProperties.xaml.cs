@@ -8,7 +8,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Media;
-using MahApps.Metro.Controls.Dialogs;
 using System.ComponentModel;
 using Microsoft.Win32;
 using System.IO;
@@ -286,6 +285,8 @@ namespace WpfApp3
 
             DanteRoutingUnit a2 = new DanteRoutingUnit(_r);
             danteRouter.Children.Add(a2);
+            loadInputs();
+            loadRoutes();
 
             if (_r.model == "RU-NMP44")
             {
@@ -1199,6 +1200,135 @@ namespace WpfApp3
 
         }
 
+        private List<ComboBox> gainSelects = new List<ComboBox>();
+        private List<ToggleSwitch> phantomSwitches = new List<ToggleSwitch>();
+        private List<ToggleSwitch> routeSwitches = new List<ToggleSwitch>();
+        private string[] routeTags = { "MRR", "MRL", "MLR", "MLL", "RRR", "RRL", "RLR", "RLL" };
+
+        private bool modelHasTab(string tab)
+        {
+            for (int i = 0; i < settings.Length; i++)
+            {
+                if (settings[i][0] == _r.model)
+                {
+                    return settings[i][1].Split('~').Contains(tab);
+                }
+            }
+            return false;
+        }
+
+        private void loadInputs()
+        {
+            if (!modelHasTab("input"))
+            {
+                return;
+            }
+            StackPanel sp = new StackPanel();
+            for (int i = 0; i < _r.inChans; i++)
+            {
+                int ch = i;
+                ComboBox gain = new ComboBox();
+                gain.Width = 80;
+                gain.Items.Add("Gain 1");
+                gain.Items.Add("Gain 2");
+                gain.Items.Add("Gain 3");
+                gain.SelectedIndex = _r._g[ch];
+                gain.SelectionChanged += ((object s, SelectionChangedEventArgs e) =>
+                {
+                    if (fireEvent && gain.SelectedIndex >= 0)
+                    {
+                        _m.cmdQ.add2Q(_r, "SG" + ch + (gain.SelectedIndex + 1));
+                    }
+                });
+                ToggleSwitch phantom = new ToggleSwitch();
+                phantom.state = _r._p[ch] == 1;
+                phantom.Click += ((object s, RoutedEventArgs e) =>
+                {
+                    phantom.state = !phantom.state;
+                    _m.cmdQ.add2Q(_r, "SP" + ch + (phantom.state ? "1" : "0"));
+                });
+                Label name = new Label();
+                name.Content = "Input " + (ch + 1);
+                name.Width = 150;
+                Label ph = new Label();
+                ph.Content = "Phantom";
+                StackPanel row = new StackPanel();
+                row.Orientation = Orientation.Horizontal;
+                row.Children.Add(name);
+                row.Children.Add(gain);
+                row.Children.Add(ph);
+                row.Children.Add(phantom);
+                sp.Children.Add(row);
+                gainSelects.Add(gain);
+                phantomSwitches.Add(phantom);
+            }
+            input.Children.Add(sp);
+            _r.gainsUpdated += updateInputs;
+            _r.phantomsUpdated += updateInputs;
+        }
+
+        private void updateInputs(object sender, EventArgs e)
+        {
+            this.Dispatcher.BeginInvoke((Action)(() =>
+            {
+                fireEvent = false;
+                for (int i = 0; i < gainSelects.Count; i++)
+                {
+                    gainSelects[i].SelectedIndex = _r._g[i];
+                    phantomSwitches[i].state = _r._p[i] == 1;
+                }
+                fireEvent = true;
+            }));
+        }
+
+        private void loadRoutes()
+        {
+            if (!modelHasTab("routing"))
+            {
+                return;
+            }
+            StackPanel sp = new StackPanel();
+            foreach (string tag in routeTags)
+            {
+                ToggleSwitch tgl = new ToggleSwitch();
+                tgl.Tag = tag;
+                tgl.Click += ((object s, RoutedEventArgs e) =>
+                {
+                    tgl.state = !tgl.state;
+                    _m.cmdQ.add2Q(_r, "SR" + tag + (tgl.state ? "1" : "0"));
+                });
+                Label name = new Label();
+                name.Content = tag;
+                name.Width = 150;
+                StackPanel row = new StackPanel();
+                row.Orientation = Orientation.Horizontal;
+                row.Children.Add(name);
+                row.Children.Add(tgl);
+                sp.Children.Add(row);
+                routeSwitches.Add(tgl);
+            }
+            routing.Children.Add(sp);
+            showRoutes();
+            _r.routeUpdated += updateRoutes;
+        }
+
+        private void showRoutes()
+        {
+            foreach (ToggleSwitch tgl in routeSwitches)
+            {
+                int idx = PacketBridge_ext.tag2idx(tgl.Tag.ToString());
+                tgl.state = idx < _r.route.Length && _r.route[idx] == '1';
+            }
+        }
+
+        private void updateRoutes(object sender, EventArgs e)
+        {
+            this.Dispatcher.BeginInvoke((Action)(() =>
+            {
+                showRoutes();
+            }));
+        }
+
         private void printLabel(object sender, RoutedEventArgs e)
         {
             RAWPOSPrinter.SendStringToPrinter("ZDesigner", "^XA");
@@ -1436,6 +1566,9 @@ namespace WpfApp3
             _r.levelsUpdated -= updateLevels;
             _r.outAttensUpdated -= updateOutAttens;
             _r.rnV2Received -= v2Handler;
+            _r.gainsUpdated -= updateInputs;
+            _r.phantomsUpdated -= updateInputs;
+            _r.routeUpdated -= updateRoutes;
 
         }
 
@@ -1505,6 +1638,23 @@ namespace WpfApp3
 
         private void FactoryProgram(object sender, RoutedEventArgs e)
         {
+            strFileName = openFile();
+            if (string.IsNullOrEmpty(strFileName))
+            {
+                MessageBox.Show("Please Select A Firmware File");
+                return;
+            }
+            _m.pic.strFileName = strFileName;
+            ControlUpdate cu = fwupdate.Children.OfType<ControlUpdate>().FirstOrDefault();
+            if (cu != null)
+            {
+                cu.flashTrace.Text = "";
+                cu.updateinprogress = true;
+                _m.pic._me = cu;
+            }
+            _m.wait4upgradeMAC = _r.mac;
+            _m.pic.updateFlashThingy("Waiting for Boot Loader...", true);
+            _m.cmdQ.add2Q(_r, "BOOTLOAD", 8, 0, null);
         }
 
         private void PROGRAM(object sender, RoutedEventArgs e)
