@@ -35,6 +35,7 @@ namespace WpfApp3
         {
             InitializeComponent();
             this.factoryMode = Environment.GetCommandLineArgs().Contains("-factory");
+            if (this.factoryMode) this.programming.Visibility = Visibility.Visible;
 
             this.pb = new PacketBridge(this.units);
             this.pb.pb_initialization();
