@@ -31,18 +31,26 @@ namespace WpfApp3
             return rx;
         }
 
+        // one horizontal row of a pane
+        internal static StackPanel row(params UIElement[] items)
+        {
+            StackPanel sp = new StackPanel();
+            sp.Orientation = Orientation.Horizontal;
+            sp.Margin = new Thickness(2);
+            foreach (UIElement item in items)
+            {
+                sp.Children.Add(item);
+            }
+            return sp;
+        }
+
         public nxc1r_pre_clr_dante(action_edit ae)
         {
             ComboBox rx = rxChoice(ae._r_target);
             rx.SelectedItem = ae.get_cmd("3clr");
             rx.SelectionChanged += (s, e) => ae.set_cmd("3clr", (string)rx.SelectedItem);
 
-            StackPanel sp = new StackPanel();
-            sp.Orientation = Orientation.Horizontal;
-            sp.Margin = new Thickness(2);
-            sp.Children.Add(new Label { Content = "Dante clear", MinWidth = 90 });
-            sp.Children.Add(rx);
-            this.Content = sp;
+            this.Content = row(new Label { Content = "Dante clear", MinWidth = 90 }, rx);
         }
     }
 
@@ -74,14 +82,7 @@ namespace WpfApp3
             rx.SelectionChanged += (s, e) => store();
             tx.TextChanged += (s, e) => store();
 
-            StackPanel sp = new StackPanel();
-            sp.Orientation = Orientation.Horizontal;
-            sp.Margin = new Thickness(2);
-            sp.Children.Add(new Label { Content = "Dante set", MinWidth = 90 });
-            sp.Children.Add(rx);
-            sp.Children.Add(new Label { Content = "from" });
-            sp.Children.Add(tx);
-            this.Content = sp;
+            this.Content = nxc1r_pre_clr_dante.row(new Label { Content = "Dante set", MinWidth = 90 }, rx, new Label { Content = "from" }, tx);
         }
     }
 
@@ -102,12 +103,7 @@ namespace WpfApp3
             bt.SelectedValue = ae.get_cmd("1bt");
             bt.SelectionChanged += (s, e) => ae.set_cmd("1bt", (string)bt.SelectedValue);
 
-            StackPanel sp = new StackPanel();
-            sp.Orientation = Orientation.Horizontal;
-            sp.Margin = new Thickness(2);
-            sp.Children.Add(new Label { Content = "Bluetooth", MinWidth = 90 });
-            sp.Children.Add(bt);
-            this.Content = sp;
+            this.Content = nxc1r_pre_clr_dante.row(new Label { Content = "Bluetooth", MinWidth = 90 }, bt);
         }
     }
 
@@ -138,13 +134,7 @@ namespace WpfApp3
                 this._ae.set_cmd("1mix" + this._i, "SL" + this._i + ((int)this.level.Value).ToString("D2"));
             };
 
-            StackPanel sp = new StackPanel();
-            sp.Orientation = Orientation.Horizontal;
-            sp.Margin = new Thickness(2);
-            sp.Children.Add(this.name);
-            sp.Children.Add(this.level);
-            sp.Children.Add(this.val);
-            this.Content = sp;
+            this.Content = nxc1r_pre_clr_dante.row(this.name, this.level, this.val);
         }
 
         public void set_instance(int i)
