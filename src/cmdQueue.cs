@@ -23,6 +23,7 @@ namespace WpfApp3
 
         BlockingCollection<qEntry> q = new BlockingCollection<qEntry>();
         UdpClient client = new UdpClient(AddressFamily.InterNetwork);
+        DanteUtilities.danteUtils DU = new DanteUtilities.danteUtils();
 
         public cmdQueue()
         {
@@ -53,16 +54,16 @@ namespace WpfApp3
                         c.r.OnTrafficUpdated(">", c.cmd);
                         this.client.Send(c.cmd, c.cmd.Length, new IPEndPoint(IPAddress.Parse(c.r.ip), 18700));
                         ok = c.r.answered.WaitOne(ANSWER_WAIT_MS);
-                        if (!ok) c.r.unitFlags |= UnitDisplayPanel.UNITFLAG_TIMEOUT1;
+                        if (!ok) this.DU.setUnitFlag(c.r, UnitDisplayPanel.UNITFLAG_TIMEOUT1);
                     }
                     if (ok)
                     {
-                        c.r.unitFlags &= ~(UnitDisplayPanel.UNITFLAG_TIMEOUT1 | UnitDisplayPanel.UNITFLAG_TIMEOUT2);
+                        this.DU.clearUnitFlag(c.r, UnitDisplayPanel.UNITFLAG_TIMEOUT1 | UnitDisplayPanel.UNITFLAG_TIMEOUT2);
                         if (c.done != null) c.done();
                     }
                     else
                     {
-                        c.r.unitFlags |= UnitDisplayPanel.UNITFLAG_TIMEOUT2;
+                        this.DU.setUnitFlag(c.r, UnitDisplayPanel.UNITFLAG_TIMEOUT2);
                     }
                 }
                 catch (Exception)
