@@ -16,7 +16,7 @@ namespace WpfApp3
     public partial class ncx4filters : UserControl
     {
         public RemoteUnit _r;
-        ncx4filterControl f1;
+        ncx4filterControl f1, f2, f3, f4;
         public ncx4filters(RemoteUnit r)
         {
             this._r = r;
@@ -26,15 +26,15 @@ namespace WpfApp3
             f1.channel.Content = "RX 1";
             FilterList.Children.Add(f1);
 
-            ncx4filterControl f2 = new ncx4filterControl(_r, 1, true, _r._inFilters[1]);
+            f2 = new ncx4filterControl(_r, 1, true, _r._inFilters[1]);
             f2.channel.Content = "RX 2";
             FilterList.Children.Add(f2);
 
-            ncx4filterControl f3 = new ncx4filterControl(_r, 2, true, _r._inFilters[2]);
+            f3 = new ncx4filterControl(_r, 2, true, _r._inFilters[2]);
             f3.channel.Content = "RX 3";
             FilterList.Children.Add(f3);
 
-            ncx4filterControl f4 = new ncx4filterControl(_r, 3, true, _r._inFilters[3]);
+            f4 = new ncx4filterControl(_r, 3, true, _r._inFilters[3]);
             f4.channel.Content = "RX 4";
             FilterList.Children.Add(f4);
 
@@ -56,6 +56,9 @@ namespace WpfApp3
 
             Dispatcher.BeginInvoke(new Action(() => {
                 f1.updateSelector(this._r._inFilters[0]);
+                f2.updateSelector(this._r._inFilters[1]);
+                f3.updateSelector(this._r._inFilters[2]);
+                f4.updateSelector(this._r._inFilters[3]);
             }));
         }
     }

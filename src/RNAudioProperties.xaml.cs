@@ -254,7 +254,7 @@ namespace WpfApp3
                 factory_program.Visibility = Visibility.Visible;
             }
 
-            int q = _r.outChansAvailable;
+            int q = 1;
             for (int i = 0; i < _r.outChans; i++)
             {
                 if ((_r.outChansAvailable & q) == q)
@@ -280,7 +280,7 @@ namespace WpfApp3
                     }
                     LevelControls.Children.Add(a);
                 }
-                q >>= 1;
+                q <<= 1;
             }
 
             DanteRoutingUnit a2 = new DanteRoutingUnit(_r);
@@ -648,7 +648,7 @@ namespace WpfApp3
                 }
                 else if (_prop.text_fmt == "ASCII")
                 {
-                    Array.Copy(Encoding.ASCII.GetBytes(tsw.txt.Text.ToString()), 0, _prop._data, 0, _prop.len);
+                    Array.Copy(Encoding.ASCII.GetBytes(tsw.txt.Text.ToString().PadRight(_prop.len, '\0')), 0, _prop._data, 0, _prop.len);
                 }
                 _prop.save_to_unit(_r);
             });
@@ -921,7 +921,7 @@ namespace WpfApp3
                 foreach (Attenuator a in LevelControls.Children)
                 {
                     a.fireEvent = false;
-                    a.s1.Value = _r._l[x];
+                    a.s1.Value = _r._l[a._chan];
                     x++;
                     a.fireEvent = true;
                 }
@@ -936,7 +936,7 @@ namespace WpfApp3
                 foreach (Attenuator a in LevelControls.Children)
                 {
                     a.fireEvent = false;
-                    if (_r._oa[x] == 1)
+                    if (_r._oa[a._chan] == 1)
                     {
                         a.PH.state = true;
                     }

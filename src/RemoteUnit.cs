@@ -29,7 +29,7 @@ namespace WpfApp3
 
         public UInt16 inChans;
         public UInt16 outChans;
-        public int outChansAvailable;
+        public int outChansAvailable = -1;   // bit i: output i; every output until QC names them (OC)
         public int bt_pairing_state;
         public int _preset_active;
         public int _releaseRamp;

@@ -87,7 +87,9 @@ namespace WpfApp3
             foreach (KeyValuePair<string, RemoteUnit> r in this._m.units)
             {
                 if (string.IsNullOrEmpty(r.Value.userSuppliedName)) r.Value.userSuppliedName = "";
-                if (this.unitName.Text.ToUpper() == r.Value.userSuppliedName.ToUpper())
+                string _shownName = r.Value.userSuppliedName;
+                if (_shownName == "") _shownName = r.Value.key.Replace('_', '-');
+                if (this.unitName.Text.ToUpper() == _shownName.ToUpper())
                 {
                     if (_m.DU.checkUnitFlag(r.Value, MainWindow.UNITFLAG_RUTRADIOBASICS))
                     {
@@ -233,7 +235,9 @@ namespace WpfApp3
             foreach (KeyValuePair<string, RemoteUnit> r in this._m.units)
             {
                 if (string.IsNullOrEmpty(r.Value.userSuppliedName)) r.Value.userSuppliedName = "";
-                if (this.unitName.Text.ToUpper() == r.Value.userSuppliedName.ToUpper())
+                string _shownName = r.Value.userSuppliedName;
+                if (_shownName == "") _shownName = r.Value.key.Replace('_', '-');
+                if (this.unitName.Text.ToUpper() == _shownName.ToUpper())
                 {
                     if (_m.DU.checkUnitFlag(r.Value, MainWindow.UNITFLAG_RUTRADIOBASICS))
                     {

@@ -115,6 +115,7 @@ namespace WpfApp3
         Label name = new Label();
         Label val = new Label();
         Slider level = new Slider();
+        bool fireEvent = true;
 
         public nxc1r_pre_rn_mixer(action_edit ae, int i)
         {
@@ -131,7 +132,7 @@ namespace WpfApp3
             this.level.ValueChanged += (s, e) =>
             {
                 this.val.Content = ((int)this.level.Value).ToString();
-                this._ae.set_cmd("1mix" + this._i, "SL" + this._i + ((int)this.level.Value).ToString("D2"));
+                if (this.fireEvent) this._ae.set_cmd("1mix" + this._i, "SL" + this._i + ((int)this.level.Value).ToString("D2"));
             };
 
             this.Content = nxc1r_pre_clr_dante.row(this.name, this.level, this.val);
@@ -142,7 +143,9 @@ namespace WpfApp3
             this._i = i;
             this.name.Content = "Mixer " + i;
             string cur = this._ae.get_cmd("1mix" + i);
+            this.fireEvent = false;   // showing the saved level is not a choice: write no command
             this.level.Value = cur.Length > 2 ? int.Parse(cur.Substring(cur.Length - 2)) : 0;
+            this.fireEvent = true;
             this.val.Content = ((int)this.level.Value).ToString();
         }
     }
