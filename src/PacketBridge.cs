@@ -11,7 +11,7 @@ namespace WpfApp3
     public delegate void rnHandler(RemoteUnit rn, RNCommand rc);
 
     // one entry of the token table that pb_initialization fills
-    public class zzx
+    public class rnToken
     {
         public string tok;
         public int len;
@@ -33,7 +33,7 @@ namespace WpfApp3
     // listens on UDP 18700 and hands each reply to the handler of its token
     public class PacketBridge
     {
-        public List<zzx> Tokens = new List<zzx>();
+        public List<rnToken> Tokens = new List<rnToken>();
 
         ConcurrentDictionary<string, RemoteUnit> units;
         ELRIVELDanteConsole.mdnsListener listener;
@@ -55,8 +55,8 @@ namespace WpfApp3
             }
             if (r == null) return;
 
-            zzx t = null;
-            foreach (zzx z in this.Tokens)
+            rnToken t = null;
+            foreach (rnToken z in this.Tokens)
             {
                 if ((t == null || z.tok.Length > t.tok.Length) && startsWith(datagram, z.tok)) t = z;
             }

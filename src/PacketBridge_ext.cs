@@ -27,64 +27,64 @@ namespace WpfApp3
         {
             // adding tokens is associating a string (token) with a length and handler functions
 
-            p.Tokens.Add(new zzx { tok = "V2", len = 2, _type = rnState_t.RN_CMD, ack = processV2, fail = null, cmd = processV2, opt_len = 0 });
+            p.Tokens.Add(new rnToken { tok = "V2", len = 2, _type = rnState_t.RN_CMD, ack = processV2, fail = null, cmd = processV2, opt_len = 0 });
 
            
-            p.Tokens.Add(new zzx { tok = "SL", len = 2, _type = rnState_t.RN_CMD, ack = updateSetLevels, fail = null, cmd = null, opt_len = 0 });
-            p.Tokens.Add(new zzx { tok = "SLA", len = 3, _type = rnState_t.RN_CMD, ack = updateSetLevelsAll, fail = null, cmd = null, opt_len = 0 });
-            p.Tokens.Add(new zzx { tok = "QC", len = 2, _type = rnState_t.RN_CMD, ack = updateCapabilities, fail = null, cmd = null, opt_len = 0 });
-            p.Tokens.Add(new zzx { tok = "ACK", len = 3, _type = rnState_t.RN_ACK, ack = null, fail = null, cmd = null, opt_len = 0 });
-            p.Tokens.Add(new zzx { tok = "NAK", len = 3, _type = rnState_t.RN_NAK, ack = null, fail = killnak, cmd = null, opt_len = 0 });
-            p.Tokens.Add(new zzx { tok = "QL", len = 2, _type = rnState_t.RN_CMD, ack = updateQueryLevels, fail = null, cmd = null, opt_len = 0 });
-            p.Tokens.Add(new zzx { tok = "QML", len = 3, _type = rnState_t.RN_CMD, ack = updateQueryMixLevels, fail = null, cmd = null, opt_len = 1 });
-            p.Tokens.Add(new zzx { tok = "QG", len = 2, _type = rnState_t.RN_CMD, ack = updateQueryGains, fail = null, cmd = null, opt_len = 0 });
-            p.Tokens.Add(new zzx { tok = "QP", len = 2, _type = rnState_t.RN_CMD, ack = updateQueryPhantoms, fail = null, cmd = null, opt_len = 0 });
-            p.Tokens.Add(new zzx { tok = "SG", len = 2, _type = rnState_t.RN_CMD, ack = updateSetGains, fail = null, cmd = null, opt_len = 1 });
-            p.Tokens.Add(new zzx { tok = "SP", len = 2, _type = rnState_t.RN_CMD, ack = updateSetPhantoms, fail = null, cmd = null, opt_len = 0 });
-            p.Tokens.Add(new zzx { tok = "MP", len = 2, _type = rnState_t.RN_CMD, ack = updatePreIndex, fail = null, cmd = null, opt_len = 0 });
-            p.Tokens.Add(new zzx { tok = "MR", len = 2, _type = rnState_t.RN_CMD, ack = ackcm, fail = null, cmd = null, opt_len = 0 });
-            p.Tokens.Add(new zzx { tok = "DS", len = 2, _type = rnState_t.RN_CMD, ack = updateBTDeviceState, fail = null, cmd = null, opt_len = 1 });
-            p.Tokens.Add(new zzx { tok = "QDS", len = 3, _type = rnState_t.RN_CMD, ack = ackcm, fail = null, cmd = null, opt_len = 1 });
-            p.Tokens.Add(new zzx { tok = "SRCSEL", len = 6, _type = rnState_t.RN_CMD, ack = null, fail = null, cmd = null, opt_len = 1 });  // ignored except for debug
-            p.Tokens.Add(new zzx { tok = "ARTIST", len = 6, _type = rnState_t.RN_CMD, ack = null, fail = null, cmd = updateBTArtist, opt_len = 0 }); // string
-            p.Tokens.Add(new zzx { tok = "TITLE", len = 5, _type = rnState_t.RN_CMD, ack = null, fail = null, cmd = updateBTTitle, opt_len = 0 });  // string
-            p.Tokens.Add(new zzx { tok = "PEERNAME", len = 8, opt_len = 0, _type = rnState_t.RN_CMD, ack = null, cmd = updateBTPeername });  // string
-            p.Tokens.Add(new zzx { tok = "PAIR", len = 4, opt_len = 0, _type = rnState_t.RN_CMD, ack = null, cmd = updateBTPairing });  // string
+            p.Tokens.Add(new rnToken { tok = "SL", len = 2, _type = rnState_t.RN_CMD, ack = updateSetLevels, fail = null, cmd = null, opt_len = 0 });
+            p.Tokens.Add(new rnToken { tok = "SLA", len = 3, _type = rnState_t.RN_CMD, ack = updateSetLevelsAll, fail = null, cmd = null, opt_len = 0 });
+            p.Tokens.Add(new rnToken { tok = "QC", len = 2, _type = rnState_t.RN_CMD, ack = updateCapabilities, fail = null, cmd = null, opt_len = 0 });
+            p.Tokens.Add(new rnToken { tok = "ACK", len = 3, _type = rnState_t.RN_ACK, ack = null, fail = null, cmd = null, opt_len = 0 });
+            p.Tokens.Add(new rnToken { tok = "NAK", len = 3, _type = rnState_t.RN_NAK, ack = null, fail = killnak, cmd = null, opt_len = 0 });
+            p.Tokens.Add(new rnToken { tok = "QL", len = 2, _type = rnState_t.RN_CMD, ack = updateQueryLevels, fail = null, cmd = null, opt_len = 0 });
+            p.Tokens.Add(new rnToken { tok = "QML", len = 3, _type = rnState_t.RN_CMD, ack = updateQueryMixLevels, fail = null, cmd = null, opt_len = 1 });
+            p.Tokens.Add(new rnToken { tok = "QG", len = 2, _type = rnState_t.RN_CMD, ack = updateQueryGains, fail = null, cmd = null, opt_len = 0 });
+            p.Tokens.Add(new rnToken { tok = "QP", len = 2, _type = rnState_t.RN_CMD, ack = updateQueryPhantoms, fail = null, cmd = null, opt_len = 0 });
+            p.Tokens.Add(new rnToken { tok = "SG", len = 2, _type = rnState_t.RN_CMD, ack = updateSetGains, fail = null, cmd = null, opt_len = 1 });
+            p.Tokens.Add(new rnToken { tok = "SP", len = 2, _type = rnState_t.RN_CMD, ack = updateSetPhantoms, fail = null, cmd = null, opt_len = 0 });
+            p.Tokens.Add(new rnToken { tok = "MP", len = 2, _type = rnState_t.RN_CMD, ack = updatePreIndex, fail = null, cmd = null, opt_len = 0 });
+            p.Tokens.Add(new rnToken { tok = "MR", len = 2, _type = rnState_t.RN_CMD, ack = ackcm, fail = null, cmd = null, opt_len = 0 });
+            p.Tokens.Add(new rnToken { tok = "DS", len = 2, _type = rnState_t.RN_CMD, ack = updateBTDeviceState, fail = null, cmd = null, opt_len = 1 });
+            p.Tokens.Add(new rnToken { tok = "QDS", len = 3, _type = rnState_t.RN_CMD, ack = ackcm, fail = null, cmd = null, opt_len = 1 });
+            p.Tokens.Add(new rnToken { tok = "SRCSEL", len = 6, _type = rnState_t.RN_CMD, ack = null, fail = null, cmd = null, opt_len = 1 });  // ignored except for debug
+            p.Tokens.Add(new rnToken { tok = "ARTIST", len = 6, _type = rnState_t.RN_CMD, ack = null, fail = null, cmd = updateBTArtist, opt_len = 0 }); // string
+            p.Tokens.Add(new rnToken { tok = "TITLE", len = 5, _type = rnState_t.RN_CMD, ack = null, fail = null, cmd = updateBTTitle, opt_len = 0 });  // string
+            p.Tokens.Add(new rnToken { tok = "PEERNAME", len = 8, opt_len = 0, _type = rnState_t.RN_CMD, ack = null, cmd = updateBTPeername });  // string
+            p.Tokens.Add(new rnToken { tok = "PAIR", len = 4, opt_len = 0, _type = rnState_t.RN_CMD, ack = null, cmd = updateBTPairing });  // string
 
-            p.Tokens.Add(new zzx { tok = "SM", len = 2, _type = rnState_t.RN_CMD, ack = ackcm, fail = null, cmd = null, opt_len = 1 });
-            p.Tokens.Add(new zzx { tok = "SB", len = 2, _type = rnState_t.RN_CMD, ack = updateBTStatus, fail = null, cmd = null, opt_len = 1 });
-            p.Tokens.Add(new zzx { tok = "CB", len = 2, _type = rnState_t.RN_CMD, ack = updateBTStatus, fail = null, cmd = null, opt_len = 1 });
-            p.Tokens.Add(new zzx { tok = "IF0", len = 3, _type = rnState_t.RN_CMD, cmd = null, ack = updateVADFilter, opt_len = 0 });
-            p.Tokens.Add(new zzx { tok = "SR", len = 2, _type = rnState_t.RN_CMD, cmd = null, ack = updateSetRoute, opt_len = 1 });
-            p.Tokens.Add(new zzx { tok = "QR", len = 2, _type = rnState_t.RN_CMD, cmd = null, ack = updateQueryRoute, opt_len = 0 });
-
-
-            p.Tokens.Add(new zzx { tok = "ML", len = 2, _type = rnState_t.RN_CMD, ack = updateQueryMixLevels, fail = null, cmd = null, opt_len = 0 });
-
-            p.Tokens.Add(new zzx { tok = "VOL", len = 3, _type = rnState_t.RN_CMD, ack = updateVOutOverrideLevels, fail = null, cmd = null, opt_len = 0 });
-            p.Tokens.Add(new zzx { tok = "VRR", len = 3, _type = rnState_t.RN_CMD, ack = updateVADReleaseRamp, fail = null, cmd = null, opt_len = 0 });
-            p.Tokens.Add(new zzx { tok = "VPC", len = 3, _type = rnState_t.RN_CMD, ack = updateVADPriorityChan, fail = null, cmd = null, opt_len = 0 });
-            p.Tokens.Add(new zzx { tok = "VTH", len = 3, _type = rnState_t.RN_CMD, ack = updateVADThreshold, fail = null, cmd = null, opt_len = 0 });
-            p.Tokens.Add(new zzx { tok = "VRT", len = 3, _type = rnState_t.RN_CMD, ack = updateVADReleaseTime, fail = null, cmd = null, opt_len = 0 });
-            p.Tokens.Add(new zzx { tok = "SVRT", len = 4, _type = rnState_t.RN_CMD, ack = null, fail = null, cmd = null, opt_len = 1 });
-            p.Tokens.Add(new zzx { tok = "VMO", len = 3, _type = rnState_t.RN_CMD, ack = updateVADMXOverride, fail = null, cmd = null, opt_len = 0 });
-            p.Tokens.Add(new zzx { tok = "VOO", len = 3, _type = rnState_t.RN_CMD, ack = updateVADOutOverride, fail = null, cmd = null, opt_len = 0 });
-            p.Tokens.Add(new zzx { tok = "VVM", len = 3, _type = rnState_t.RN_CMD, ack = updateVADMXLevels, fail = null, cmd = null, opt_len = 1 });
-            p.Tokens.Add(new zzx { tok = "VMO", len = 3, _type = rnState_t.RN_CMD, ack = updateVADMXLevels, fail = null, cmd = null, opt_len = 0 });
-            p.Tokens.Add(new zzx { tok = "VAD", len = 3, _type = rnState_t.RN_CMD, ack = updateVADState, fail = null, cmd = null, opt_len = 0 });
+            p.Tokens.Add(new rnToken { tok = "SM", len = 2, _type = rnState_t.RN_CMD, ack = ackcm, fail = null, cmd = null, opt_len = 1 });
+            p.Tokens.Add(new rnToken { tok = "SB", len = 2, _type = rnState_t.RN_CMD, ack = updateBTStatus, fail = null, cmd = null, opt_len = 1 });
+            p.Tokens.Add(new rnToken { tok = "CB", len = 2, _type = rnState_t.RN_CMD, ack = updateBTStatus, fail = null, cmd = null, opt_len = 1 });
+            p.Tokens.Add(new rnToken { tok = "IF0", len = 3, _type = rnState_t.RN_CMD, cmd = null, ack = updateVADFilter, opt_len = 0 });
+            p.Tokens.Add(new rnToken { tok = "SR", len = 2, _type = rnState_t.RN_CMD, cmd = null, ack = updateSetRoute, opt_len = 1 });
+            p.Tokens.Add(new rnToken { tok = "QR", len = 2, _type = rnState_t.RN_CMD, cmd = null, ack = updateQueryRoute, opt_len = 0 });
 
 
-            p.Tokens.Add(new zzx { tok = "PLV", len = 3, _type = rnState_t.RN_CMD, ack = ackcm, fail = null, cmd = null, opt_len = 1 });
-            p.Tokens.Add(new zzx { tok = "PMX", len = 3, _type = rnState_t.RN_CMD, ack = ackcm, fail = null, cmd = null, opt_len = 2 });
-            p.Tokens.Add(new zzx { tok = "PME", len = 3, _type = rnState_t.RN_CMD, ack = ackcm, fail = null, cmd = null, opt_len = 1 });
-            p.Tokens.Add(new zzx { tok = "CM", len = 2, _type = rnState_t.RN_CMD, ack = ackcm, fail = null, cmd = null, opt_len = 1 });
-            p.Tokens.Add(new zzx { tok = "ID", len = 2, _type = rnState_t.RN_CMD, ack = ackcm, fail = null, cmd = null, opt_len = 1 });
+            p.Tokens.Add(new rnToken { tok = "ML", len = 2, _type = rnState_t.RN_CMD, ack = updateQueryMixLevels, fail = null, cmd = null, opt_len = 0 });
+
+            p.Tokens.Add(new rnToken { tok = "VOL", len = 3, _type = rnState_t.RN_CMD, ack = updateVOutOverrideLevels, fail = null, cmd = null, opt_len = 0 });
+            p.Tokens.Add(new rnToken { tok = "VRR", len = 3, _type = rnState_t.RN_CMD, ack = updateVADReleaseRamp, fail = null, cmd = null, opt_len = 0 });
+            p.Tokens.Add(new rnToken { tok = "VPC", len = 3, _type = rnState_t.RN_CMD, ack = updateVADPriorityChan, fail = null, cmd = null, opt_len = 0 });
+            p.Tokens.Add(new rnToken { tok = "VTH", len = 3, _type = rnState_t.RN_CMD, ack = updateVADThreshold, fail = null, cmd = null, opt_len = 0 });
+            p.Tokens.Add(new rnToken { tok = "VRT", len = 3, _type = rnState_t.RN_CMD, ack = updateVADReleaseTime, fail = null, cmd = null, opt_len = 0 });
+            p.Tokens.Add(new rnToken { tok = "SVRT", len = 4, _type = rnState_t.RN_CMD, ack = null, fail = null, cmd = null, opt_len = 1 });
+            p.Tokens.Add(new rnToken { tok = "VMO", len = 3, _type = rnState_t.RN_CMD, ack = updateVADMXOverride, fail = null, cmd = null, opt_len = 0 });
+            p.Tokens.Add(new rnToken { tok = "VOO", len = 3, _type = rnState_t.RN_CMD, ack = updateVADOutOverride, fail = null, cmd = null, opt_len = 0 });
+            p.Tokens.Add(new rnToken { tok = "VVM", len = 3, _type = rnState_t.RN_CMD, ack = updateVADMXLevels, fail = null, cmd = null, opt_len = 1 });
+            p.Tokens.Add(new rnToken { tok = "VMO", len = 3, _type = rnState_t.RN_CMD, ack = updateVADMXLevels, fail = null, cmd = null, opt_len = 0 });
+            p.Tokens.Add(new rnToken { tok = "VAD", len = 3, _type = rnState_t.RN_CMD, ack = updateVADState, fail = null, cmd = null, opt_len = 0 });
+
+
+            p.Tokens.Add(new rnToken { tok = "PLV", len = 3, _type = rnState_t.RN_CMD, ack = ackcm, fail = null, cmd = null, opt_len = 1 });
+            p.Tokens.Add(new rnToken { tok = "PMX", len = 3, _type = rnState_t.RN_CMD, ack = ackcm, fail = null, cmd = null, opt_len = 2 });
+            p.Tokens.Add(new rnToken { tok = "PME", len = 3, _type = rnState_t.RN_CMD, ack = ackcm, fail = null, cmd = null, opt_len = 1 });
+            p.Tokens.Add(new rnToken { tok = "CM", len = 2, _type = rnState_t.RN_CMD, ack = ackcm, fail = null, cmd = null, opt_len = 1 });
+            p.Tokens.Add(new rnToken { tok = "ID", len = 2, _type = rnState_t.RN_CMD, ack = ackcm, fail = null, cmd = null, opt_len = 1 });
             
-            p.Tokens.Add(new zzx { tok = "VUO", len = 3, _type = rnState_t.RN_CMD, ack = updateMeters, fail = null, cmd = null, opt_len = 0 });
+            p.Tokens.Add(new rnToken { tok = "VUO", len = 3, _type = rnState_t.RN_CMD, ack = updateMeters, fail = null, cmd = null, opt_len = 0 });
 
-            p.Tokens.Add(new zzx { tok = "OUTMODE", len = 7, _type = rnState_t.RN_CMD, ack = updateOutAttens, fail = null, cmd = null, opt_len = 0 });
-            p.Tokens.Add(new zzx { tok = "GetProps{", len = 9, _type = rnState_t.RN_CMD, ack = updatePropData, fail = null, cmd = null, opt_len = 0 });
-            p.Tokens.Add(new zzx { tok = "Var", len = 3, _type = rnState_t.RN_CMD, ack = updateVarData, fail = null, cmd = null, opt_len = 0 });
+            p.Tokens.Add(new rnToken { tok = "OUTMODE", len = 7, _type = rnState_t.RN_CMD, ack = updateOutAttens, fail = null, cmd = null, opt_len = 0 });
+            p.Tokens.Add(new rnToken { tok = "GetProps{", len = 9, _type = rnState_t.RN_CMD, ack = updatePropData, fail = null, cmd = null, opt_len = 0 });
+            p.Tokens.Add(new rnToken { tok = "Var", len = 3, _type = rnState_t.RN_CMD, ack = updateVarData, fail = null, cmd = null, opt_len = 0 });
         }
 
 

@@ -107,7 +107,7 @@ namespace WpfApp3.Tests
             List<string> calls = new List<string>();
             RemoteUnit r = Bridge18700.unit("127.0.0.4", log);
             Bridge18700.pb.Tokens.Find(z => z.tok == "SRCSEL").cmd = (u, c) => calls.Add("SRCSEL " + c.data);
-            zzx nak = Bridge18700.pb.Tokens.Find(z => z.tok == "NAK");
+            rnToken nak = Bridge18700.pb.Tokens.Find(z => z.tok == "NAK");
             nak.ack = (u, c) => calls.Add("NAK ack");
             nak.fail = (u, c) => calls.Add("NAK fail");
 
