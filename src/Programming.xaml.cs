@@ -26,9 +26,9 @@ namespace WpfApp3
             this.FirmwareSets.Items.Insert(0, "DD-BTN44 Gen2");
             this.FirmwareSets.Items.Insert(0, "D-NMC1R-NLC1R");
 
-            var IPAddress = new infoLabel("sel", "Select A Product", this.FirmwareSets, "xx");
-            IPAddress.rData.Background = Brushes.White;
-            this.SettingsOpts.Children.Add(IPAddress);
+            var productSelect = new infoLabel("sel", "Select A Product", this.FirmwareSets, "xx");
+            productSelect.rData.Background = Brushes.White;
+            this.SettingsOpts.Children.Add(productSelect);
 
             this.ListNetworkAdapters();
 
@@ -58,11 +58,11 @@ namespace WpfApp3
         }
 
         private void menu(object sender, RoutedEventArgs e) {
-            var buttonn = sender as Button;
-            var tabbb = buttonn.Tag.ToString();
+            var button = sender as Button;
+            var tab = button.Tag.ToString();
 
             foreach (StackPanel s in this.tabPanels.Children) {
-                if (s.Name.ToString() == tabbb) {
+                if (s.Name.ToString() == tab) {
                     s.Visibility = Visibility.Visible;
                 } else {
                     s.Visibility = Visibility.Collapsed;

@@ -113,7 +113,7 @@ namespace WpfApp3
                 mini.MouseLeftButtonUp += (object s, MouseButtonEventArgs e) =>
                 {
                     this._sel = ae;
-                    mini._update_proerty_pane(this.pane);
+                    mini._update_property_pane(this.pane);
                 };
                 this.tiles.Children.Add(mini);
             }

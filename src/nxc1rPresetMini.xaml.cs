@@ -67,7 +67,7 @@ namespace WpfApp3
                 _pre_rn_bt = 1;
             }
         }
-        public void _update_proerty_pane(StackPanel pane)
+        public void _update_property_pane(StackPanel pane)
         {
             pane.Children.Clear();
             for (int i = 0; i < this._pre_dante_clear; i++)
