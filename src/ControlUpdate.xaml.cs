@@ -23,8 +23,7 @@ namespace WpfApp3
             InitializeComponent();
             System.Windows.Application.Current.Dispatcher.Invoke(() =>
             {
-                var w = System.Windows.Application.Current.Windows.OfType<MainWindow>().FirstOrDefault();
-                _m = w;
+                _m = System.Windows.Application.Current.Windows.OfType<MainWindow>().FirstOrDefault();
             });
 
             
@@ -53,8 +52,7 @@ namespace WpfApp3
             _m.pic.updateFlashThingy("Waiting for Boot Loader...", true);
 
 
-            string s = "BOOTLOAD";
-            _m.cmdQ.add2Q(_r, s, 8, 0, null);
+            _m.cmdQ.add2Q(_r, "BOOTLOAD", 8, 0, null);
         }
 
         private void restart(object sender, RoutedEventArgs e)
@@ -62,7 +60,7 @@ namespace WpfApp3
             if(updateinprogress)
             {
                 _m.pic.commandIndex = 0;
-                _m.pic.sendCommand(_m.pic.commandSequence[(int)_m.pic.commandIndex]);
+                _m.pic.sendCommand(_m.pic.commandSequence[_m.pic.commandIndex]);
             }
         }
     }

@@ -178,8 +178,7 @@ namespace WpfApp3
             }
             string[] Parts = rc.data.Trim().Split('=');
 
-            EventArgs v = new rn_v1_var_EventArgs(Parts[0], Parts[1], rn);
-            rn.OnVarUpdated(v);
+            rn.OnVarUpdated(new rn_v1_var_EventArgs(Parts[0], Parts[1], rn));
         }
 
         public static void updateSetLevels(RemoteUnit rn, RNCommand rc)
@@ -384,8 +383,7 @@ namespace WpfApp3
 
             Byte[] N = new Byte[ix - 1];
             Array.Copy(rc.raw_data, 1, N, 0, ix - 1);
-            string val;
-            val = Encoding.UTF8.GetString(N);
+            string val = Encoding.UTF8.GetString(N);
             if (val.Length > 1)
             { // it comes with a cr
                 rn.media_artist = val.Substring(0, val.Length - 1);
@@ -399,8 +397,7 @@ namespace WpfApp3
             while (rc.raw_data[ix] != 0) ix++;
             Byte[] N = new Byte[ix - 1];
             Array.Copy(rc.raw_data, 1, N, 0, ix - 1);
-            string val;
-            val = Encoding.UTF8.GetString(N);
+            string val = Encoding.UTF8.GetString(N);
             if (val.Length > 0)
             { // it comes with a cr
 
@@ -488,13 +485,13 @@ namespace WpfApp3
                     }
                     break;
                 case 0x04: // link back
-                    rn.bt_link_back_enable = ((bytes[1] == 0x00) ? false : true);
+                    rn.bt_link_back_enable = bytes[1] != 0x00;
                     break;
                 case 0x06: // pin pair enable
-                    rn.bt_pin_pair_enable = ((bytes[1] == 0x00) ? false : true);
+                    rn.bt_pin_pair_enable = bytes[1] != 0x00;
                     break;
                 case 0x30: // media play state
-                    rn.bt_playing = ((bytes[5] == 0x31) ? true : false);
+                    rn.bt_playing = bytes[5] == 0x31;
                     break;
                 case 0x02: // HFP enable request
                     break;
@@ -508,8 +505,7 @@ namespace WpfApp3
 
         public static void updatePreIndex(RemoteUnit rn, RNCommand rc)
         {
-            int ci = Convert.ToInt16(rc.data);
-            rn._preset_active = ci;
+            rn._preset_active = Convert.ToInt16(rc.data);
             rn.OnPresetUpdated(EventArgs.Empty);
         }
 
@@ -517,22 +513,19 @@ namespace WpfApp3
         // VAD
         public static void updateVADReleaseRamp(RemoteUnit rn, RNCommand rc)
         {
-            int ci = Convert.ToInt16(rc.data);
-            rn._releaseRamp = ci;
+            rn._releaseRamp = Convert.ToInt16(rc.data);
             rn.OnVADUpdated(EventArgs.Empty);
         }
         public static void updateVADState(RemoteUnit rn, RNCommand rc)
         {
-            int ci = Convert.ToInt16(rc.data);
-            rn.vad_state = ci;
+            rn.vad_state = Convert.ToInt16(rc.data);
             rn.OnVADUpdated(EventArgs.Empty);
         }
 
         public static void updateVADFilter(RemoteUnit rn, RNCommand rc)
         {
             // only Filter mode so single reply value
-            int ci = Convert.ToInt16(rc.data);
-            rn._inFilters[0] = ci;
+            rn._inFilters[0] = Convert.ToInt16(rc.data);
             rn.OnInputFilterUpdated(EventArgs.Empty);
         }
 
@@ -578,23 +571,20 @@ namespace WpfApp3
 
         static void updateVADThreshold(RemoteUnit rn, RNCommand rc)
         {
-            int ci = Convert.ToInt16(rc.data.Substring(0, 2));
-            rn.vad_energy_thresh = ci;
+            rn.vad_energy_thresh = Convert.ToInt16(rc.data.Substring(0, 2));
             rn.OnVADUpdated(EventArgs.Empty);
         }
 
         static void updateVADReleaseTime(RemoteUnit rn, RNCommand rc)
         {
-            int ci = Convert.ToInt16(rc.data);
-            rn.vad_release_time = ci;
+            rn.vad_release_time = Convert.ToInt16(rc.data);
             rn.OnVADUpdated(EventArgs.Empty);
         }
 
         static void updateVADPriorityChan(RemoteUnit rn, RNCommand rc)
         {
 
-            int ci = Convert.ToInt16(rc.data.Substring(0, 1));
-            rn.vad_priority_chan = ci;
+            rn.vad_priority_chan = Convert.ToInt16(rc.data.Substring(0, 1));
             rn.OnVADUpdated(EventArgs.Empty);
 
         }

@@ -32,8 +32,7 @@ namespace WpfApp3
 
             this.ListNetworkAdapters();
 
-            var widnww = Application.Current.Windows.OfType<MainWindow>().FirstOrDefault();
-            this._m = widnww;
+            this._m = Application.Current.Windows.OfType<MainWindow>().FirstOrDefault();
         }
 
         private void LaunchHelp(object sender, RoutedEventArgs e) {
@@ -62,7 +61,7 @@ namespace WpfApp3
             var tab = button.Tag.ToString();
 
             foreach (StackPanel s in this.tabPanels.Children) {
-                if (s.Name.ToString() == tab) {
+                if (s.Name == tab) {
                     s.Visibility = Visibility.Visible;
                 } else {
                     s.Visibility = Visibility.Collapsed;

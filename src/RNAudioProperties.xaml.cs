@@ -210,8 +210,7 @@ namespace WpfApp3
             this.InitializeComponent();
             MainWindow mainWindow = Application.Current.Windows.OfType<MainWindow>().FirstOrDefault();
             this._m = mainWindow;
-            string searchableName = r.hostName;
-            searchableName = searchableName.Replace('-', '_');
+            string searchableName = r.hostName.Replace('-', '_');
 
             properties_v2 = new List<propertydefs>
             {
@@ -363,8 +362,7 @@ namespace WpfApp3
         {
             this.Dispatcher.BeginInvoke((Action)(() =>
             {
-                ushort V2_cmd = e.V2_Command;
-                switch (V2_cmd)
+                switch (e.V2_Command)
                 {
                     case 0x8104:
                         fireEvent = false;
@@ -470,8 +468,7 @@ namespace WpfApp3
 
         private void createControl_v2(propertydefs _ctl)
         {
-            string a = _ctl.render_control;
-            switch (a)
+            switch (_ctl.render_control)
             {
                 case "infoLabelCombo":
                     createInfoLabelCombo_v2(_ctl);
@@ -643,12 +640,11 @@ namespace WpfApp3
             {
                 if (_prop.text_fmt == "U8")
                 {
-                    byte nbv = Convert.ToByte(tsw.txt.Text);
-                    _prop._data[0] = nbv;
+                    _prop._data[0] = Convert.ToByte(tsw.txt.Text);
                 }
                 else if (_prop.text_fmt == "ASCII")
                 {
-                    Array.Copy(Encoding.ASCII.GetBytes(tsw.txt.Text.ToString().PadRight(_prop.len, '\0')), 0, _prop._data, 0, _prop.len);
+                    Array.Copy(Encoding.ASCII.GetBytes(tsw.txt.Text.PadRight(_prop.len, '\0')), 0, _prop._data, 0, _prop.len);
                 }
                 _prop.save_to_unit(_r);
             });
@@ -789,7 +785,7 @@ namespace WpfApp3
         {
             foreach (DockPanel dp in tabPanel.Children)
             {
-                if (dp.Name.ToString() == p)
+                if (dp.Name == p)
                 {
                     return dp;
                 }
@@ -1032,7 +1028,7 @@ namespace WpfApp3
         {
             foreach (DockPanel dp in tabPanel.Children)
             {
-                if (dp.Name.ToString() == tag)
+                if (dp.Name == tag)
                 {
                     dp.Visibility = Visibility.Visible;
                 }
@@ -1046,8 +1042,7 @@ namespace WpfApp3
         private void menu(object sender, RoutedEventArgs e)
         {
             ResetDashboardButtons();
-            Style s1 = (Style)FindResource("ButtonStyle3");
-            ((Button)sender).Style = s1;
+            ((Button)sender).Style = (Style)FindResource("ButtonStyle3");
             setTabPanel(((Button)sender).Tag.ToString());
             OnLoad(null, null);
         }

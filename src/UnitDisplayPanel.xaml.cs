@@ -46,8 +46,7 @@ namespace WpfApp3
             InitializeComponent();
             this.Cursor = System.Windows.Input.Cursors.Hand;
 
-            MainWindow _mm = Application.Current.Windows.OfType<MainWindow>().FirstOrDefault();
-            _m = _mm;
+            _m = Application.Current.Windows.OfType<MainWindow>().FirstOrDefault();
             this.Name = "ddddd";
         }
 
@@ -56,8 +55,7 @@ namespace WpfApp3
             InitializeComponent();
             this.Cursor = System.Windows.Input.Cursors.Hand;
             string _model_str_l = "";
-            MainWindow _mm = Application.Current.Windows.OfType<MainWindow>().FirstOrDefault();
-            _m = _mm;
+            _m = Application.Current.Windows.OfType<MainWindow>().FirstOrDefault();
 
             if (rn == null) return;
             _model_str_l = rn.model.ToLower();
@@ -168,7 +166,7 @@ namespace WpfApp3
             {
                 if (cc.Key == this._r.key)
                 {
-                    if (this._m.units.TryRemove(cc.Key.ToString(), out RemoteUnit ru))
+                    if (this._m.units.TryRemove(cc.Key, out RemoteUnit ru))
                     {
                         this._m.updateDisplay_Controls(null);
                         this._m.updateDisplay_Controllable(null);

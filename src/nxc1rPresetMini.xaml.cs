@@ -43,8 +43,7 @@ namespace WpfApp3
         public nxc1rPresetMini(RemoteUnit r, RemoteUnit c, action_edit ae, nxc1rPresetEditor pree)
         {
             InitializeComponent();
-            MainWindow _mm = Application.Current.Windows.OfType<MainWindow>().FirstOrDefault();
-            _m = _mm;
+            _m = Application.Current.Windows.OfType<MainWindow>().FirstOrDefault();
             _r = r;
             _c = c;
             _ae = ae;

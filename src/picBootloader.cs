@@ -77,7 +77,7 @@ namespace WpfApp3
             }
             updateFlashThingy("", true);
             this.commandIndex++;
-            sendCommand(this.commandSequence[(int)this.commandIndex]);
+            sendCommand(this.commandSequence[this.commandIndex]);
         }
 
         void send(byte[] frame)
@@ -93,7 +93,7 @@ namespace WpfApp3
         void received(byte[] data, IPEndPoint from)
         {
             byte[] body = data.Length > 1 && data[0] == SOH ? unescape(data) : new byte[0];
-            if (body.Length == 0 || this.commandIndex >= this.commandSequence.Length || body[0] != this.commandSequence[(int)this.commandIndex])
+            if (body.Length == 0 || this.commandIndex >= this.commandSequence.Length || body[0] != this.commandSequence[this.commandIndex])
             {
                 return;
             }
@@ -112,7 +112,7 @@ namespace WpfApp3
                 return;
             }
             this.commandIndex++;
-            sendCommand(this.commandSequence[(int)this.commandIndex]);
+            sendCommand(this.commandSequence[this.commandIndex]);
         }
 
         public void updateFlashThingy(string text, bool newline)
