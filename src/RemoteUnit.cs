@@ -73,7 +73,7 @@ namespace WpfApp3
 
         public RemoteUnit()
         {
-            for (int i = 0; i < 16; i++)
+            for (int i = 0; i < this.inNames.Length; i++)
             {
                 this.inNames[i] = "";
                 this.outNames[i] = "";

@@ -71,7 +71,7 @@ namespace DanteUtilities
                         {
                             int rec = 12 + i * 20;
                             int ch = danteGet16bitInt(rec, rx) - 1;
-                            if (ch < 0 || ch > 15) continue;
+                            if (ch < 0 || ch >= r.outNames.Length) continue;
                             string txChan = arcString(rx, danteGet16bitInt(rec + 6, rx));
                             string txDev = arcString(rx, danteGet16bitInt(rec + 8, rx));
                             if (txDev == ".") txDev = r.userSuppliedName;
@@ -89,7 +89,7 @@ namespace DanteUtilities
                         {
                             int rec = 12 + i * 8;
                             int ch = danteGet16bitInt(rec, tx) - 1;
-                            if (ch < 0 || ch > 15) continue;
+                            if (ch < 0 || ch >= r.inNames.Length) continue;
                             r.inNames[ch] = arcString(tx, danteGet16bitInt(rec + 6, tx));
                         }
                     }

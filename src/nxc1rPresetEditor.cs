@@ -25,7 +25,7 @@ namespace WpfApp3
         {
             this._m = Application.Current.Windows.OfType<MainWindow>().FirstOrDefault();
             this._c = c;
-            for (int i = 0; i < 5; i++)
+            for (int i = 0; i < this.presets.Length; i++)
             {
                 this.presets[i] = new List<action_edit>();
                 this.presetSel.Items.Add("Preset " + i);
