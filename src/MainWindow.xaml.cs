@@ -89,12 +89,16 @@ namespace WpfApp3
                 this.cmdQ.add2Q(r, "QC");
             }
 
-            if (r.mac != "" && r.mac == this.wait4upgradeMAC)
+            // both listeners' threads can get here at once for one unit: only one may start the bootloader
+            lock (this.pic)
             {
-                this.wait4upgradeMAC = "";
-                this.pic._r = r;
-                this.pic.commandIndex = 0;
-                this.pic.sendCommand(this.pic.commandSequence[0]);
+                if (r.mac != "" && r.mac == this.wait4upgradeMAC)
+                {
+                    this.wait4upgradeMAC = "";
+                    this.pic._r = r;
+                    this.pic.commandIndex = 0;
+                    this.pic.sendCommand(this.pic.commandSequence[0]);
+                }
             }
 
             this.Dispatcher.BeginInvoke((Action)(() => { this.updateDisplay(r); }));

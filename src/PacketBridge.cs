@@ -74,8 +74,9 @@ namespace WpfApp3
             {
                 if (h != null) h(r, rc);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Console.WriteLine("reply " + t.tok + rc.data + " not understood: " + ex.Message);
             }
             r.answered.Set();
             r.OnTrafficUpdated("<", datagram);

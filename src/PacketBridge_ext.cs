@@ -272,7 +272,7 @@ namespace WpfApp3
                 }
                 catch (Exception ex)
                 {
-
+                    System.Console.WriteLine("QC reply " + rc.data + " not understood: " + ex.Message);
                 }
             }));
         }
@@ -324,7 +324,7 @@ namespace WpfApp3
             }
             catch (Exception ec)
             {
-
+                System.Console.WriteLine("mix level reply " + rc.data + " not understood: " + ec.Message);
 
             }
 
@@ -430,7 +430,7 @@ namespace WpfApp3
             {
                 case 0xfe:
                     //get length
-                    Byte[] N = new Byte[rc.data_len];
+                    Byte[] N = new Byte[rc.data_len - 1];
                     Array.Copy(rc.raw_data, 1, N, 0, rc.data_len - 1);
                     rn.bt_device_name = Encoding.UTF8.GetString(N);
                     break;
@@ -538,11 +538,12 @@ namespace WpfApp3
                 string tag = rc.data.Substring(0, 3);
                 string newval = rc.data.Substring(3, 1);
                 int idx = tag2idx(tag);
+                rn.route = rn.route.PadRight(idx + 1, '0'); // routes not yet known (no QR reply) show as off
                 rn.route = rn.route.Substring(0, idx) + newval + rn.route.Substring(idx + 1);
                 rn.OnRouteUpdated(EventArgs.Empty);
             }catch(Exception ex)
             {
-                
+                System.Console.WriteLine("SR reply " + rc.data + " not understood: " + ex.Message);
             }
         }
 

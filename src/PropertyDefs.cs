@@ -43,9 +43,10 @@ namespace WpfApp3
             byte[] _send = new byte[pb._ptr];
             Array.Copy(pb._raw_cmd, _send, pb._ptr);
 
-            mdnsListener _l = new mdnsListener(_r.ip, 18700, false, "");
-            _l.sendBytes(_send, _r.ip, 18700);
-            _l.Dispose();
+            using (mdnsListener _l = new mdnsListener(_r.ip, 18700, false, ""))
+            {
+                _l.sendBytes(_send, _r.ip, 18700);
+            }
             Console.WriteLine("Hey");
 
         }

@@ -30,6 +30,7 @@ namespace WpfApp3
         public const uint BOOT_SECTOR_BEGIN = 0x9FC00000;
         public const uint APPLICATION_START = 0x9D000000;
         private List<infoLabel> my_controls = new List<infoLabel>();
+        private EventHandler varHandler;   // kept so that doClosing can take it off the unit again
 
 
         public string[][] settings = new string[][]
@@ -329,7 +330,7 @@ namespace WpfApp3
             }
 
             initMenu();
-            _r.varUpdated += ((object s, EventArgs ex) =>      // Delegate hanles the V variable from the RN
+            _r.varUpdated += varHandler = ((object s, EventArgs ex) =>      // Delegate hanles the V variable from the RN
             {
                 this.Dispatcher.BeginInvoke((Action)(() =>
                 {
@@ -384,9 +385,10 @@ namespace WpfApp3
 
             byte[] packet_data = new byte[rpb._ptr];
             Array.Copy(rpb._raw_cmd, 0, packet_data, 0, rpb._ptr);
-            ELRIVELDanteConsole.mdnsListener ml1 = new ELRIVELDanteConsole.mdnsListener(_r.ip, 18700, false, "");
-            ml1.sendBytes(packet_data, _r.ip, 18700);
-            ml1.Dispose();
+            using (ELRIVELDanteConsole.mdnsListener ml1 = new ELRIVELDanteConsole.mdnsListener(_r.ip, 18700, false, ""))
+            {
+                ml1.sendBytes(packet_data, _r.ip, 18700);
+            }
         }
 
         private void parse_v2_properties(byte[] message, UInt16 len)
@@ -572,7 +574,8 @@ namespace WpfApp3
 
         private int check_for_control(StackPanel _sp, string _name)
         {
-            foreach (var x in _sp.Children.OfType<infoLabel>())
+            // the v2 controls are added to _sp's first StackPanel: look for them there
+            foreach (var x in _sp.Children.OfType<StackPanel>().FirstOrDefault().Children.OfType<infoLabel>())
             {
                 if (x.Name == _name)
                 {
@@ -1445,12 +1448,13 @@ namespace WpfApp3
         {
             UTF8Encoding encoding = new UTF8Encoding();
 
-            byte[] x1 = new byte[7 + bt_custom_name.Text.Length + 1];
+            byte[] name = encoding.GetBytes(bt_custom_name.Text);
+            byte[] x1 = new byte[7 + name.Length + 1];
             string b = "BTNAME{";
             Buffer.BlockCopy(encoding.GetBytes(b), 0, x1, 0, 7);
-            Buffer.BlockCopy(encoding.GetBytes(bt_custom_name.Text), 0, x1, 7, bt_custom_name.Text.Length);
+            Buffer.BlockCopy(name, 0, x1, 7, name.Length);
 
-            x1[7 + bt_custom_name.Text.Length] = (byte)'}';
+            x1[7 + name.Length] = (byte)'}';
             _m.cmdQ.add2Q(_r, x1);
         }
 
@@ -1564,6 +1568,7 @@ namespace WpfApp3
             _r.gainsUpdated -= updateInputs;
             _r.phantomsUpdated -= updateInputs;
             _r.routeUpdated -= updateRoutes;
+            _r.varUpdated -= varHandler;
 
         }
 

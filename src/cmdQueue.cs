@@ -45,9 +45,9 @@ namespace WpfApp3
         {
             foreach (qEntry c in this.q.GetConsumingEnumerable())
             {
+                bool ok = false;
                 try
                 {
-                    bool ok = false;
                     for (int i = 0; i < c.tries && !ok; i++)
                     {
                         c.r.answered.Reset();
@@ -68,6 +68,8 @@ namespace WpfApp3
                 }
                 catch (Exception)
                 {
+                    // a send that fails (no address yet, a socket error) is a try the unit never answered
+                    if (!ok) this.DU.setUnitFlag(c.r, UnitDisplayPanel.UNITFLAG_TIMEOUT1 | UnitDisplayPanel.UNITFLAG_TIMEOUT2);
                 }
                 Thread.Sleep(c.delay);
             }

@@ -39,6 +39,10 @@ namespace WpfApp3
             FilterList.Children.Add(f4);
 
             _r.inputFiltersUpdated += updateFilters;
+            this.Unloaded += ((object s, RoutedEventArgs e) =>
+            {
+                _r.inputFiltersUpdated -= updateFilters;
+            });
             
         }
         private void saveFilterPreset(object sender, RoutedEventArgs e)

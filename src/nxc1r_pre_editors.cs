@@ -77,7 +77,7 @@ namespace WpfApp3
             Action store = () =>
             {
                 string n = (string)rx.SelectedItem;
-                ae.set_cmd("2set", n == "" || !tx.Text.Contains("@") ? "" : n + "=" + tx.Text);
+                ae.set_cmd("2set", string.IsNullOrEmpty(n) || !tx.Text.Contains("@") ? "" : n + "=" + tx.Text);
             };
             rx.SelectionChanged += (s, e) => store();
             tx.TextChanged += (s, e) => store();

@@ -43,6 +43,11 @@ namespace WpfApp3.Tests
                 unit.Send(Encoding.ASCII.GetBytes("MP2"), 3, "127.0.0.1", 18700);
                 Bridge18700.until(() => (r.unitFlags & T2) == 0);
                 Assert.Equal(2, r._preset_active);
+
+                // a unit with no address yet: the send fails, and that counts as no answer
+                RemoteUnit noIp = new RemoteUnit();
+                q.add2Q(noIp, "QC");
+                Bridge18700.until(() => (noIp.unitFlags & T2) != 0);
                 lock (log)
                 {
                     Assert.Contains("> QP", log);

@@ -79,7 +79,7 @@ namespace WpfApp3.Tests
             List<string> log = new List<string>();
             RemoteUnit r = Bridge18700.unit("127.0.0.3", log);
             Bridge18700.send("127.0.0.3", "QG0:31:2", "QP0:01:1", "OUTMODE0:21:1", "Var ledDIM=5\r\n", "QR00000000", "SRMRL1", "MP3",
-                "ARTIST:Miles\r", "TITLE:So What\r", "PEERNAME:Phone\r", "DS\u0003\u001E", "SB\u0004\u0001",
+                "ARTIST:Miles\r", "TITLE:So What\r", "PEERNAME:Phone\r", "DS\u0003\u001E", "DS\u00FEMyBox", "SB\u0004\u0001",
                 "VAD1", "VTH42", "VRT250", "VPC2", "VRR5", "VOO0011", "VVM100:012", "IF02");
             Bridge18700.until(() => r._inFilters[0] == 2);
 
@@ -89,6 +89,7 @@ namespace WpfApp3.Tests
             Assert.Equal(new[] { "Miles", "So What", "Phone" }, new[] { r.media_artist, r.media_title, r.bt_peer_name });
             Assert.Equal(2, r.bt_pairing_state);
             Assert.Equal(30, r.bt_pair_timeout);
+            Assert.Equal("MyBox", r.bt_device_name);
             Assert.True(r.bt_link_back_enable);
             Assert.Equal(new[] { 1, 42, 250, 2, 5, 12 }, new[] { r.vad_state, r.vad_energy_thresh, r.vad_release_time, r.vad_priority_chan, r._releaseRamp, r._pre_mx_level[5, 1, 0] });
             Assert.Equal("0011", r._pre_out_en[5]);
@@ -112,11 +113,12 @@ namespace WpfApp3.Tests
             nak.fail = (u, c) => calls.Add("NAK fail");
 
             Bridge18700.send("127.0.0.5", "MP9");
-            Bridge18700.send("127.0.0.4", "SRCSEL1", "VMO1100", "NAK", "ZZTOP", "MPx", "MP7");
+            Bridge18700.send("127.0.0.4", "SRCSEL1", "VMO1100", "SRMLL1", "NAK", "ZZTOP", "MPx", "MP7");
             Bridge18700.until(() => r._preset_active == 7);
 
             Assert.Equal(new[] { "SRCSEL 1", "NAK fail" }, calls);
             Assert.Equal("1100", r._pre_mx_en[5]);
+            Assert.Equal("0001", r.route);   // a route reply before any QR: the routes not yet known show as off
             Assert.DoesNotContain(Bridge18700.units.Values, u => u._preset_active == 9);
             lock (log)
             {
